@@ -7,6 +7,9 @@ namespace TranscodeDoctor.Core;
 /// <summary>O intrare în catalogul de teste: decodare (cu mostră) sau codare.</summary>
 public sealed record TestCase(string Id, string Kind, string Codec, string? Sample);
 
+/// <summary>O metodă de accelerare: codul ei, numele lizibil și codificatoarele H.264 / HEVC.</summary>
+public sealed record AccelMethod(string Id, string Name, string Encoder264, string EncoderHevc);
+
 /// <summary>Rezultatul unui test real pe GPU.</summary>
 public sealed class TestResult
 {

@@ -12,7 +12,7 @@ public static class Recommender
     /// Only methods whose encode-h264 test passed can win; ties keep the earlier method in
     /// HardwareTests.Methods because the score must strictly exceed bestScore.
     /// </summary>
-    public static Recommendation Recommend(IReadOnlyList<TestResult> results, string renderNode)
+    public static Recommendation Recommend(IReadOnlyList<TestResult> results, string? renderNode)
     {
         Recommendation? best = null;
         // Starts at -1 so a method with encode-h264 passing always beats the initial value.
