@@ -12,7 +12,6 @@ using MediaBrowser.Model.Configuration;
 using MediaBrowser.Model.Serialization;
 using NSubstitute;
 using TranscodeDoctor;
-using IXmlSerializer = MediaBrowser.Model.Serialization.IXmlSerializer;
 
 await JellyfinHost.Build(args).RunAsync();
 
