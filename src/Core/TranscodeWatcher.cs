@@ -148,8 +148,8 @@ public sealed class TranscodeWatcher : IHostedService, IDisposable
         // TranscodeReasons is a flags enum; with no flags its text is "0", filtered out below.
         var reasons = Reasons.Names(info.TranscodeReasons.ToString());
         string accel = info.HardwareAccelerationType?.ToString().ToLowerInvariant() ?? "none";
-        // Only a transcoded video stream counts; audio-only transcodes never raise CPU fallback.
-        bool video = !info.IsVideoDirect;
+        // Only a transcoded video stream counts; audio-only transcodes (no video codec) never raise CPU fallback.
+        bool video = !info.IsVideoDirect && !string.IsNullOrEmpty(info.VideoCodec);
         return new TranscodeEntry
         {
             At = DateTimeOffset.UtcNow,

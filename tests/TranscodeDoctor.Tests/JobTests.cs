@@ -123,8 +123,13 @@ public sealed class JobTests(ServerFixture server)
         info.HardwareAccelerationType = null;
         info.IsVideoDirect = true;
         info.TranscodeReasons = 0;
-        var audioOnly = TranscodeWatcher.Describe("ana", "Web", "Firefox", "Film", info, true);
-        Assert.False(audioOnly.CpuFallback);
-        Assert.Empty(audioOnly.Reasons);
+        var videoCopied = TranscodeWatcher.Describe("ana", "Web", "Firefox", "Film", info, true);
+        Assert.False(videoCopied.CpuFallback);
+        Assert.Empty(videoCopied.Reasons);
+
+        // Music: no video stream, so Jellyfin reports no video codec and IsVideoDirect false.
+        var music = new TranscodingInfo { AudioCodec = "mp3", TranscodeReasons = TranscodeReason.AudioCodecNotSupported };
+        var audioOnly = TranscodeWatcher.Describe("ana", "Web", "Firefox", "Cântec", music, true);
+        Assert.False(audioOnly.Video || audioOnly.CpuFallback);
     }
 }
