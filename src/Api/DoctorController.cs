@@ -1,7 +1,5 @@
-using System.Text.Json;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using MediaBrowser.Common.Configuration;
 using TranscodeDoctor.Core;
 
 namespace TranscodeDoctor.Api;
