@@ -80,8 +80,8 @@ public sealed class DoctorController : ControllerBase
     {
         if (!Licensing.LicenseGate.AllowsFull) return StatusCode(402);
         bool ro = Romanian(lang);
-        // Limit defaults to 100 and is clamped to 1..500, matching the history cap.
-        return TranscodeWatcher.History(Math.Clamp(limit ?? 100, 1, 500)).Select(e => new HistoryDto
+        // Limit defaults to 100 and is clamped to 1..MaxHistory, the history cap.
+        return TranscodeWatcher.History(Math.Clamp(limit ?? 100, 1, TranscodeWatcher.MaxHistory)).Select(e => new HistoryDto
         {
             Entry = e,
             Explained = [.. e.Reasons.Select(r => new ReasonDto { Id = r, Text = Reasons.Explain(r, ro) })],

@@ -41,7 +41,7 @@ public sealed class TranscodeWatcher : IHostedService, IDisposable
     /// <summary>
     /// Newest entries are kept first; anything past 500 is cut on each Add.
     /// </summary>
-    const int MaxHistory = 500;
+    internal const int MaxHistory = 500;
     /// <summary>
     /// Static, so the dedup keys are shared by all instances and persist for the process lifetime.
     /// </summary>
