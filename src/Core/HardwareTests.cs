@@ -263,7 +263,6 @@ public static class HardwareTests
                 info.ArgumentList.Add(arg);
             }
             using var process = Process.Start(info)!;
-            var output = new System.Text.StringBuilder();
             // Both streams are read asynchronously before waiting; reading them after WaitForExit
             // could deadlock once a pipe buffer fills.
             Task<string> stdout = process.StandardOutput.ReadToEndAsync();
@@ -271,7 +270,7 @@ public static class HardwareTests
             // On timeout the partial output is discarded and (-1, "timeout") is returned, so
             // callers cannot tell the process's own exit code apart only by value if it also used
             // -1.
-            if (!process.WaitForExit((int)timeout.TotalMilliseconds))
+            if (!process.WaitForExit(timeout))
             {
                 try
                 {
@@ -284,9 +283,7 @@ public static class HardwareTests
                 }
                 return (-1, "timeout");
             }
-            output.Append(stdout.GetAwaiter().GetResult());
-            output.Append(stderr.GetAwaiter().GetResult());
-            return (process.ExitCode, output.ToString());
+            return (process.ExitCode, stdout.GetAwaiter().GetResult() + stderr.GetAwaiter().GetResult());
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or IOException)
         {
