@@ -11,7 +11,7 @@ using TranscodeDoctor.Core;
 
 namespace TranscodeDoctor.Tests;
 
-/// <summary>One test a job of JOBS.md, through the plug-in as the stand-in server joins it.</summary>
+/// <summary>One test for each thing the plug-in does, through the plug-in as the stand-in server joins it.</summary>
 [Collection("server")]
 public sealed class JobTests(ServerFixture server)
 {
